@@ -1823,6 +1823,8 @@ namespace HexTest
             } while (count_attempts < attempts);
 
             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FIN_ATTEMPT, (int)count_attempts));
+            powerOff();
+            _isRunningFlag = false;
         }
 
         /*
