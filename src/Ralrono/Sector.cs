@@ -69,6 +69,9 @@ namespace Ralrono
         [DllImport("kernel32", SetLastError = true)]
         public static extern bool SetFilePointer(IntPtr hFile, uint lDistanceToMove, uint lpDistanceToMoveHigh, uint dwMoveMethod);
 
+        [DllImport("kernel32", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("kernel32.dll", SetLastError = true)]
         unsafe static extern bool WriteFile(
               IntPtr handle,                    // file handle.
@@ -129,6 +132,8 @@ namespace Ralrono
                 }
                 if (flag)
                 {
+                    // The handle of an earlier scan is closed before it is replaced.
+                    if (_hDevice != IntPtr.Zero) CloseHandle(_hDevice);
                     _hDevice = handl;
                     // DeviceDetected(true) fires only on a change from not connected.
                     // DeviceDetected(false) fires after every unsuccessful scan.
@@ -140,6 +145,7 @@ namespace Ralrono
                     ConsoleAPI.WriteLine(">>Sector:Device " + usbdrivename + " found.");
                     return true;
                 }
+                CloseHandle(handl);
             }
 
             _isConnected = false;

@@ -18,15 +18,16 @@ namespace HexTest.Tests
         const int MEM_SIZE = 0x40000;
         readonly string _chipPath = Path.GetTempFileName();
         readonly byte[] _chip = new byte[2 * MEM_SIZE];
+        Sector _sector;
 
         Device1645RT3 Connect()
         {
             File.WriteAllBytes(_chipPath, _chip);
             Environment.SetEnvironmentVariable("HEXTEST_CHIP", _chipPath);
-            Sector sector = new Sector(MainForm.DEVICE_ID);
-            sector.DeviceDetected += connected => { };
-            Assert.True(sector.DetectDeivceHandle());
-            Device1645RT3 device = new Device1645RT3(sector);
+            _sector = new Sector(MainForm.DEVICE_ID);
+            _sector.DeviceDetected += connected => { };
+            Assert.True(_sector.DetectDeivceHandle());
+            Device1645RT3 device = new Device1645RT3(_sector);
             device.DeviceIDEvent += code => { };
             return device;
         }
@@ -93,6 +94,10 @@ namespace HexTest.Tests
             Assert.False(other.DetectDeivceHandle());
             Assert.Equal(new[] { false }, detected);
             Assert.False(other.IsConnected());
+
+            // every scan closes the handles it does not keep, so scanning goes on finding it
+            for (int i = 0; i < 70; i++)
+                Assert.True(_sector.DetectDeivceHandle() && !other.DetectDeivceHandle(), "scan " + i);
         }
 
         [Fact]
