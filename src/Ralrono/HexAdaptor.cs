@@ -32,7 +32,7 @@ namespace Ralrono
         {
             try
             {
-                _hexFile = new FileStream(_pathToHex, FileMode.Open);
+                _hexFile = new FileStream(_pathToHex, FileMode.Open, FileAccess.Read);
                
             }
             catch (IOException)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
@@ -26,6 +27,17 @@ namespace HexTest.Tests
             Assert.Equal(new uint[] { 0x10010, 0x10011, 0x10012 }, mask.ConvertAll(b => b.GetAddr()));
             Assert.Equal(new byte[] { 0x11, 0x22, 0x33 }, mask.ConvertAll(b => b.GetValue()));
             Assert.Equal(0x10012u, hex.MaskMaxAddr);
+
+            // a file that may not be written to is read all the same
+            Process.Start("chattr", "+i " + path).WaitForExit();
+            try
+            {
+                Assert.Equal(3, new HexAdaptor(path).ReadMaskFromHex().Count);
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + path).WaitForExit();
+            }
 
             File.WriteAllLines(path, new[] { ":0300100011223387" });
             Assert.Empty(new HexAdaptor(path).ReadMaskFromHex());
