@@ -168,8 +168,13 @@ namespace HexTest
 
                 case (INT_ADDR): //============================= INT_ADDR ========================//
                     ConsoleAPI.WriteLine(">>Device1645RT3: Entering intaddr=INT_ADDR branch", 0);
-                    // An icnum other than 1 or 2 matches no case here. _itArray is left as it was,
-                    // and the method still returns true.
+                    // In INT_ADDR mode the input must hold at least icnum whole chip images. An
+                    // icnum other than 1 or 2 is rejected below.
+                    if (_inArray.Length < MEM_SIZE * _icnum)
+                    {
+                        ConsoleAPI.WriteLine(">>Device1645RT3: _inArray size doesn't correspond icnum (ics quantity) ", 2);
+                        return false;
+                    }
                     switch (_icnum)
                     {
                         case 1:
@@ -198,6 +203,10 @@ namespace HexTest
 
                             }
                             break;
+
+                        default:
+                            ConsoleAPI.WriteLine(">>Device1645RT3: Illegal icnum value ", 2);
+                            return false;
                     }
                     break;
 

@@ -87,6 +87,10 @@ namespace HexTest.Tests
             Assert.Equal(image[14], Split(device)[3]);
             Assert.Equal(image[15], Split(device)[0x20003]);
             Assert.Equal(15u, device.DecodeUITAddr(0x20003));
+
+            // INT_ADDR takes icnum whole chip images as well
+            device.SetInArray(new List<byte>(new byte[0x40000]));
+            Assert.False(device.DoInterChange());
         }
 
         static byte[] Split(Device1645RT3 device)
