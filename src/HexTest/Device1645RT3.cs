@@ -25,6 +25,7 @@ namespace HexTest
         byte[] _txBuf;                             // буфер передачи
         bool _isRunningFlag;                       // флаг выполнения операции
         bool _stopAllFlag;                         // флаг выключения устройства
+        Thread _worker;                            // поток последней операции
 
 
         public byte VerifyCase;                 // целый байт, под вариации верификации A - rt, B - vcc, C - VccLow
@@ -558,13 +559,14 @@ namespace HexTest
 
         /// <summary>
         /// Reads the 512-byte service area and derives the permission from four flag bytes. A byte
-        /// is considered set when it is nonzero.
+        /// is considered set when it is nonzero. An area that cannot be read gives no.
         /// </summary>
         Permission checkService()
         {
 
             Byte[] area;
-            readTestArea(out area);
+            if (!readTestArea(out area))
+                return Permission.no;
 
             bool is_init = chk(area, State.wr_init);
             bool isBreak = chk(area, State.wr_break);
@@ -721,11 +723,12 @@ namespace HexTest
         // запуск чтения
         public void StartAutoICReading()
         {
-            // The worker thread sets the flag itself, so a start is ignored only while an
-            // operation is already running. Background threads do not keep the process alive.
+            // The flag is set before the worker starts, so a second start is ignored at once.
+            // Background threads do not keep the process alive.
             if (!_isRunningFlag)
             {
-                Thread readICMem = new Thread(readICMemAuto);
+                _isRunningFlag = true;
+                Thread readICMem = _worker = new Thread(readICMemAuto);
                 readICMem.IsBackground = true;
                 readICMem.Start();
             }
@@ -736,11 +739,12 @@ namespace HexTest
         #region accesscontrol
 
         // карточка записи в провалидации область памяти
-        void mark(State state)
+        bool mark(State state)
         {
             // Marks a state by writing 0xFF at the byte whose offset is the State value. Since it
-            // is a one-time-programmable chip, a mark cannot be cleared again.
-            writeTestArea((ushort)state, 0xFF);
+            // is a one-time-programmable chip, a mark cannot be cleared again. False when the
+            // write fails.
+            return writeTestArea((ushort)state, 0xFF);
         }
 
         // промежуточные действия перед записью в служебную область памяти
@@ -813,13 +817,13 @@ namespace HexTest
         }
 
         // карточка записи в служебную область памяти
-        void writeTestArea(UInt16 addr, Byte data)
+        bool writeTestArea(UInt16 addr, Byte data)
         {
             if (!powerOn(0x20, 0x00, 0, 0, 0))       //запись разрешена
             {
                 if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                 _isRunningFlag = false;
-                return;
+                return false;
             }
 
             if (!checkDeviceReplyIsOK())
@@ -827,7 +831,7 @@ namespace HexTest
                 if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                 powerOff();
                 _isRunningFlag = false;
-                return;
+                return false;
             }
 
             setCommand(WRITE_IC);
@@ -854,7 +858,7 @@ namespace HexTest
                     if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                     powerOff();
                     _isRunningFlag = false;
-                    return;
+                    return false;
                 }
 
                 _cmdCounter++;
@@ -866,8 +870,9 @@ namespace HexTest
                 if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                 powerOff();
                 _isRunningFlag = false;
-                return;
+                return false;
             }
+            return true;
         }
 
         /* 
@@ -1125,7 +1130,8 @@ namespace HexTest
         {
             if (!_isRunningFlag)
             {
-                Thread verIC = new Thread(verificateICMem);
+                _isRunningFlag = true;
+                Thread verIC = _worker = new Thread(verificateICMem);
                 verIC.IsBackground = true;
                 verIC.Start();
             }
@@ -1344,7 +1350,11 @@ namespace HexTest
 
             // The started-write mark is set before any data block is programmed. wr_ok is set only
             // after all final checks pass.
-            mark(State.wr_init);
+            if (!mark(State.wr_init))
+            {
+                if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
+                return;
+            }
 
             //включение питания на запись
             if (!OnlyIntRef)
@@ -1448,6 +1458,7 @@ namespace HexTest
                             if (ErrorEvent != null) ErrorEvent(1);
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: THREAD WRITE SECTOR WriteError", 2);
+                            powerOff();
                             _isRunningFlag = false;
                             return;
                         }
@@ -1456,6 +1467,7 @@ namespace HexTest
                         {
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: Data Write Reply ERROR", 2);
+                            powerOff();
                             _isRunningFlag = false;
                             return;
                         }
@@ -1663,7 +1675,11 @@ namespace HexTest
             }
 
             // The ok mark is written only after all three verifications succeed.
-            mark(State.wr_ok);
+            if (!mark(State.wr_ok))
+            {
+                if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
+                return;
+            }
 
             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_OK, count_attempts));
             powerOff();
@@ -1804,6 +1820,7 @@ namespace HexTest
                             if (ErrorEvent != null) ErrorEvent(1);
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: THREAD WRITE SECTOR WriteError", 2);
+                            powerOff();
                             _isRunningFlag = false;
                             return;
                         }
@@ -1812,6 +1829,7 @@ namespace HexTest
                         {
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: Data Write Reply ERROR", 2);
+                            powerOff();
                             _isRunningFlag = false;
                             return;
                         }
@@ -1843,7 +1861,8 @@ namespace HexTest
         {
             if (!_isRunningFlag)
             {
-                Thread writeIC = new Thread(writeICMem);
+                _isRunningFlag = true;
+                Thread writeIC = _worker = new Thread(writeICMem);
                 writeIC.IsBackground = true;
                 writeIC.Start(new WriteICMemParam(attempts, startprogtime, allprogtime));
             }
@@ -1853,7 +1872,8 @@ namespace HexTest
         {
             if (!_isRunningFlag)
             {
-                Thread writeIC = new Thread(writeICMemNoVerify);
+                _isRunningFlag = true;
+                Thread writeIC = _worker = new Thread(writeICMemNoVerify);
                 writeIC.IsBackground = true;
                 writeIC.Start(new WriteICMemParam(attempts, startprogtime, allprogtime));
             }
@@ -2179,12 +2199,13 @@ namespace HexTest
         }
 
         /// <summary>
-        /// Stops any running operation, waits, then powers the chip off.
+        /// Stops any running operation, waits for its worker to end, then powers the chip off.
         /// </summary>
         public void DisableDevice()
         {
             StopAll();
             Thread.Sleep(100);
+            if (_worker != null) _worker.Join();
             powerOff();
         }
 

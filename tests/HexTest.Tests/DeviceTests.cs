@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using HexTest;
 using Ralrono;
@@ -30,6 +31,14 @@ namespace HexTest.Tests
             Device1645RT3 device = new Device1645RT3(_sector);
             device.DeviceIDEvent += code => { };
             return device;
+        }
+
+        // pulls the programmer's cable out (false) or puts it back (true)
+        Action<bool> Cable()
+        {
+            FieldInfo handle = typeof(Sector).GetField("_hDevice", BindingFlags.NonPublic | BindingFlags.Instance);
+            object plugged = handle.GetValue(_sector);
+            return on => handle.SetValue(_sector, on ? plugged : IntPtr.Zero);
         }
 
         static void Split(Device1645RT3 device, byte[] image, int icnum, int shift)
@@ -165,7 +174,7 @@ namespace HexTest.Tests
         }
 
         [Fact]
-        public void FailMarkInTheServiceAreaStopsVerification()
+        public void FailMarkOrUnreadableServiceAreaStopsVerification()
         {
             _chip[MEM_SIZE + 42 * 256] = 0xFF;
             Device1645RT3 device = Connect();
@@ -173,6 +182,40 @@ namespace HexTest.Tests
 
             int code = Run<int>(device, device.StartICVerification, h => device.DeviceIDEvent += h, c => c != IC_DETECT_OK);
             Assert.Equal(IC_MARK_FAIL, code);
+
+            // the cable is out while the service area of a blank chip is read
+            _chip[MEM_SIZE + 42 * 256] = 0;
+            device = Connect();
+            Split(device, new byte[MEM_SIZE], 1, 0);
+            Action<bool> cable = Cable();
+            device.DeviceIDEvent += c => { if (c == IC_DETECT_OK) cable(false); };
+            device.ReadICMemEvent += p => cable(true);
+            code = Run<int>(device, device.StartICVerification, h => device.DeviceIDEvent += h, c => c != IC_DETECT_OK);
+            Assert.Equal(IC_MARK_FAIL, code);
+        }
+
+        [Fact]
+        public void WriteThatLosesTheProgrammerPowersTheChipOff()
+        {
+            Device1645RT3 device = Connect();
+            Split(device, new byte[MEM_SIZE], 1, 0);
+            Action<bool> cable = Cable();
+            device.WriteICMemEvent += p => { if (p._code == WriteICMemReturnParam.MEM_WRITE_FRAME && p._itteration == 5) cable(false); };
+            device.ErrorEvent += code => cable(true);
+            StringWriter console = new StringWriter();
+            TextWriter stdout = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                Assert.Equal(WriteICMemReturnParam.MEM_WRITE_FAIL, Write(device));
+                Assert.True(SpinWait.SpinUntil(() => !device.isRunning, 5000));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+            string log = console.ToString();
+            Assert.Contains("powerOFF OK", log.Substring(log.IndexOf("WriteError")));
         }
 
         [Fact]
