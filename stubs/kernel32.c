@@ -104,7 +104,8 @@ int WriteFile(void *handle, const unsigned char *buffer, int length, int *writte
 {
     int block = (buffer[37] | buffer[38] << 8) % FRAMES;
     unsigned char *data = chip + area * AREA_SIZE + block * FRAME_SIZE;
-    if (!file_of(handle))
+    FILE *chip_file = file_of(handle);
+    if (!chip_file)
         return 0;
     *written = length;
     if (position != COMMAND_OFFSET)
@@ -125,9 +126,9 @@ int WriteFile(void *handle, const unsigned char *buffer, int length, int *writte
     case WRITE_IC:
         for (int i = 0; i < FRAME_SIZE; i++)
             data[i] |= buffer[FRAME_SIZE + i];
-        fseek(file_of(handle), data - chip, SEEK_SET);
-        fwrite(data, 1, FRAME_SIZE, file_of(handle));
-        fflush(file_of(handle));
+        fseek(chip_file, data - chip, SEEK_SET);
+        fwrite(data, 1, FRAME_SIZE, chip_file);
+        fflush(chip_file);
         break;
     }
     return 1;
