@@ -98,14 +98,14 @@ namespace Ralrono
                             usbdrivename,
                             GENERIC_READ | GENERIC_WRITE,
                             FILE_SHARE_READ | FILE_SHARE_WRITE,
-                            (UInt32)0,
-                            (UInt32)OPEN_EXISTING,
-                            (UInt32)FILE_ATTRIBUTE_NORMAL,
-                            (int)0
+                            0,
+                            OPEN_EXISTING,
+                            FILE_ATTRIBUTE_NORMAL,
+                            0
                         );
                 // 7 * 512 = 3584 is the start of sector 7. Raw disk handles are read in whole
                 // sectors.
-                SetFilePointer(handl, 7 * 512, (uint)0, (UInt32)FILE_BEGIN);
+                SetFilePointer(handl, SECTOR_NUMBER * SECTOR_SIZE, 0, FILE_BEGIN);
                 byte[] bytearr = new byte[SECTOR_SIZE];
                 unsafe
                 {
@@ -168,7 +168,7 @@ namespace Ralrono
             // Clearing first means a failed read leaves no earlier contents. The buffer must hold
             // at least 512 bytes, since 512 are read into it.
             Array.Clear(bytearr, 0, bytearr.Length);
-            SetFilePointer(_hDevice, 7 * (uint)SECTOR_SIZE, 0, (uint)FILE_BEGIN);
+            SetFilePointer(_hDevice, SECTOR_NUMBER * SECTOR_SIZE, 0, FILE_BEGIN);
             unsafe
             {
                 int retval = 0;
@@ -205,7 +205,7 @@ namespace Ralrono
             }
             // The high part of the offset is 0, so only offsets below 4 GiB are reachable. Raw
             // disk handles expect offset and length in whole sectors.
-            SetFilePointer(_hDevice, startbyte, 0, (uint)FILE_BEGIN);
+            SetFilePointer(_hDevice, startbyte, 0, FILE_BEGIN);
             unsafe
             {
                 int retval = 0;
@@ -235,7 +235,7 @@ namespace Ralrono
             {
                 bytearr[i] = (byte)_usbDeviceID[i];
             }
-            SetFilePointer(_hDevice, 7 * (uint)SECTOR_SIZE, 0, (uint)FILE_BEGIN);
+            SetFilePointer(_hDevice, SECTOR_NUMBER * SECTOR_SIZE, 0, FILE_BEGIN);
             unsafe
             {
                 int retval = 0;
