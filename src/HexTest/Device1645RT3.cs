@@ -365,14 +365,14 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 return false;
             }
 
             if (!checkDeviceReplyIsOK())
             {
                 //ошибка при выполнении команды
-                if (ErrorEvent != null) ErrorEvent(7);
+                if (ErrorEvent != null) ErrorEvent(COMMAND_NOT_DONE);
                 return false;
             }
 
@@ -400,7 +400,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
 
                 ConsoleAPI.WriteLine(">>Device1645RT3: powerOn FAIL", 2);       //DEBUG
                 return false;
@@ -409,7 +409,7 @@ namespace HexTest
             if (!checkDeviceReplyIsOK())
             {
                 //ошибка при выполнении команды
-                if (ErrorEvent != null) ErrorEvent(7);
+                if (ErrorEvent != null) ErrorEvent(COMMAND_NOT_DONE);
                 return false;
             }
 
@@ -429,7 +429,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
 
                 ConsoleAPI.WriteLine(">>Device1645RT3: powerOFF FAIL", 2);     //DEBUG
                 return false;
@@ -447,13 +447,13 @@ namespace HexTest
         bool checkDeviceReplyIsOK()
         {
             // The buffer is zeroed before reading, so a reply that leaves byte 35 untouched reads
-            // as 0x00 and is reported as code 3.
+            // as 0x00 and is reported as USB_FAIL_ERR.
             Array.Clear(_rxBuf, 0, _rxBuf.Length);
 
             if (!_sector.ReadSector(ref _rxBuf))
             {
                 //ошибка чтения данных из устройства
-                if (ErrorEvent != null) ErrorEvent(2);
+                if (ErrorEvent != null) ErrorEvent(SECT_READ_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: chekDeviceReply FALSE", 2);      //DEBUG
                 return false;
             }
@@ -461,32 +461,32 @@ namespace HexTest
             // Byte 35 equal to zero is treated as the device not having answered.
             if (_rxBuf[35] == 0x00)
             {
-                if (ErrorEvent != null) ErrorEvent(3);
+                if (ErrorEvent != null) ErrorEvent(USB_FAIL_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: chekDeviceReply FALSE", 2);      //DEBUG
                 return false;
             }
 
-            // Bits 0x80 (CODE_PARAM_ERROR) and 0x40 (DATA_TRANSMIT_ERROR) of status byte 36 are
-            // checked in this order. The first set bit decides the event code.
-            if ((_rxBuf[36] & 0x80) != 0)
+            // Bits CODE_PARAM_ERROR and DATA_TRANSMIT_ERROR of status byte 36 are checked in this
+            // order. The first set bit decides the event code.
+            if ((_rxBuf[36] & CODE_PARAM_ERROR) != 0)
             {
-                if (ErrorEvent != null) ErrorEvent(4);
+                if (ErrorEvent != null) ErrorEvent(LAST_CMD_PRM_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: chekDeviceReply FALSE", 2);      //DEBUG
                 return false;
             }
 
-            if ((_rxBuf[36] & 0x40) != 0)
+            if ((_rxBuf[36] & DATA_TRANSMIT_ERROR) != 0)
             {
-                if (ErrorEvent != null) ErrorEvent(5);
+                if (ErrorEvent != null) ErrorEvent(DATA_TRANSMIT_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: chekDeviceReply FALSE", 2);      //DEBUG
                 return false;
             }
 
             // IS_UCC is 0x01, so the masked value is either 0 or 1. Any reply without this bit
-            // fails with code 6.
+            // fails with NO_UCC_ERR.
             if ((_rxBuf[36] & IS_UCC) != 1)
             {
-                if (ErrorEvent != null) ErrorEvent(6);
+                if (ErrorEvent != null) ErrorEvent(NO_UCC_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: chekDeviceReply FALSE", 2);      //DEBUG
                 return false;
             }
@@ -509,14 +509,14 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 return false;
             }
 
             if (!_sector.ReadSector(ref _rxBuf))
             {
                 //ошибка чтения данных из устройства
-                if (ErrorEvent != null) ErrorEvent(2);
+                if (ErrorEvent != null) ErrorEvent(SECT_READ_ERR);
                 return false;
             }
 
@@ -658,7 +658,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                 ConsoleAPI.WriteLine(">>Device1645RT3: setCommand(READ_IC_AUTO) FAIL.", 2); //DEBUG
 
@@ -792,7 +792,7 @@ namespace HexTest
 
                 if (!_sector.WriteSector(_txBuf))
                 {
-                    if (ErrorEvent != null) ErrorEvent(1);
+                    if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                     if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                     powerOff();
                     _isRunningFlag = false;
@@ -854,7 +854,7 @@ namespace HexTest
                 if (!_sector.WriteSector(_txBuf)) //подозрительное место записи, возможно надо будет записывать только в сектор, содержащий область
                 {
                     //ошибка записи данных в устройство
-                    if (ErrorEvent != null) ErrorEvent(1);
+                    if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                     if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                     powerOff();
                     _isRunningFlag = false;
@@ -1021,7 +1021,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 // ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 if (ReadICMemEvent != null) ReadICMemEvent(new ReadICMemParam(ReadICMemParam.MEM_READ_FAIL));
                 if (VerifyICMemEvent != null) VerifyICMemEvent(new VerifyICMemReturnParam(VerifyICMemReturnParam.MEM_VERIFY_FAIL)); // verification failed
                 ConsoleAPI.WriteLine(">>Device1645RT3: setCommand(READ_IC_AUTO) FAIL.", 2); //DEBUG
@@ -1252,7 +1252,7 @@ namespace HexTest
                 if (!_sector.WriteSector(_txBuf))
                 {
                     //ошибка записи данных в устройство
-                    if (ErrorEvent != null) ErrorEvent(1);
+                    if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     ConsoleAPI.WriteLine(">>Device1645RT3: setCommand(READ_IC_AUTO) FAIL.", 2); //DEBUG
 
@@ -1455,7 +1455,7 @@ namespace HexTest
                         if (!_sector.WriteSector(_txBuf)) //подозрительное место записи, возможно надо будет записывать только в сектор, содержащий область
                         {
                             //ошибка записи данных в устройство
-                            if (ErrorEvent != null) ErrorEvent(1);
+                            if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: THREAD WRITE SECTOR WriteError", 2);
                             powerOff();
@@ -1519,7 +1519,7 @@ namespace HexTest
                 if (!_sector.WriteSector(_txBuf))
                 {
                     //ошибка записи данных в устройство
-                    if (ErrorEvent != null) ErrorEvent(1);
+                    if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     ConsoleAPI.WriteLine(">>Device1645RT3: setCommand(READ_IC_AUTO) FAIL.", 2); //DEBUG
 
@@ -1817,7 +1817,7 @@ namespace HexTest
                         if (!_sector.WriteSector(_txBuf)) //подозрительное место записи, возможно надо будет записывать только в сектор, содержащий область
                         {
                             //ошибка записи данных в устройство
-                            if (ErrorEvent != null) ErrorEvent(1);
+                            if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                             if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                             ConsoleAPI.WriteLine(">>Device1645RT3: THREAD WRITE SECTOR WriteError", 2);
                             powerOff();
@@ -1908,7 +1908,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                 return false;
             }
@@ -2000,7 +2000,7 @@ namespace HexTest
             if (!_sector.WriteSector(_txBuf))
             {
                 //ошибка записи данных в устройство
-                if (ErrorEvent != null) ErrorEvent(1);
+                if (ErrorEvent != null) ErrorEvent(SECT_WRITE_ERR);
                 ConsoleAPI.WriteLine(">>Device1645RT3: TUNE PROG TIME FAIL", 2);
                 return false;
             }
@@ -2008,7 +2008,7 @@ namespace HexTest
             if (!checkDeviceReplyIsOK())
             {
                 //ошибка при выполнении команды
-                if (ErrorEvent != null) ErrorEvent(7);
+                if (ErrorEvent != null) ErrorEvent(COMMAND_NOT_DONE);
                 return false;
             }
 
