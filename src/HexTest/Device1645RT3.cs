@@ -314,19 +314,19 @@ namespace HexTest
                     result = (UInt32)(addr * _icnum + _shift);
                     break;
 
-                case 0x20000:
+                case INT_ADDR:
                     switch (_icnum)
                     {
                         case 1:
                             // Example: icnum=1, addr 0x20005 gives 5*2 + 1 = 11.
-                            if (addr < 0x20000) { result = addr * 2; }
-                            else result = (addr % 0x20000) * 2 + 1;
+                            if (addr < INT_ADDR) { result = addr * 2; }
+                            else result = (addr % INT_ADDR) * 2 + 1;
                             break;
 
                         case 2:
                             // Example: icnum=2, shift=1, addr 0x20003 gives 2 + 1 + 3*4 = 15.
-                            if (addr < 0x20000) { result = (UInt32)(_shift * 2 + addr * 4); }
-                            else result = (UInt32)(_shift * 2 + 1 + (addr % 0x20000) * 4);
+                            if (addr < INT_ADDR) { result = (UInt32)(_shift * 2 + addr * 4); }
+                            else result = (UInt32)(_shift * 2 + 1 + (addr % INT_ADDR) * 4);
                             break;
                     }
                     break;
@@ -691,7 +691,7 @@ namespace HexTest
                     {
                         // Frame i lands at offset i*256. The data comes from the second half of
                         // the sector, starting at 256.
-                        _outArray[i * 256 + j] = _rxBuf[256 + j];
+                        _outArray[i * READ_FRAME_SIZE + j] = _rxBuf[256 + j];
                         len++;
                     }
 
@@ -1053,7 +1053,7 @@ namespace HexTest
 
                     for (int j = 0; j < READ_FRAME_SIZE; j++)
                     {
-                        _outArray[i * 256 + j] = _rxBuf[256 + j];
+                        _outArray[i * READ_FRAME_SIZE + j] = _rxBuf[256 + j];
                     }
 
                     if (ReadICMemEvent != null && _isRunningFlag)
@@ -1165,7 +1165,7 @@ namespace HexTest
 
             if (!OnlyIntRef)
             {
-                if (!powerOn(0x20, 0x10, 128, 0x02, 0))
+                if (!powerOn(0x20, 0x10, UprON, Udd_Ext, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1174,7 +1174,7 @@ namespace HexTest
             }
             else
             {
-                if (!powerOn(0x20, 0x10, 128, 0x00, 0))
+                if (!powerOn(0x20, 0x10, UprON, 0x00, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1209,7 +1209,7 @@ namespace HexTest
             // повторное включение питания
             if (!OnlyIntRef)
             {
-                if (!powerOn(0x20, 0x10, 128, 0x02, 0))
+                if (!powerOn(0x20, 0x10, UprON, Udd_Ext, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1218,7 +1218,7 @@ namespace HexTest
             }
             else
             {
-                if (!powerOn(0x20, 0x10, 128, 0x00, 0))
+                if (!powerOn(0x20, 0x10, UprON, 0x00, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1282,7 +1282,7 @@ namespace HexTest
 
                         for (int byte_count = 0; byte_count < READ_FRAME_SIZE; byte_count++)
                         {
-                            readarea[block * 256 + byte_count] = _rxBuf[256 + byte_count];
+                            readarea[block * READ_FRAME_SIZE + byte_count] = _rxBuf[256 + byte_count];
                         }
                         if (WriteICMemEvent != null)
                             WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FRAME, block));
@@ -1359,7 +1359,7 @@ namespace HexTest
             //включение питания на запись
             if (!OnlyIntRef)
             {
-                if (!powerOn(0x20, 0x10, 128, 0x02, 0))
+                if (!powerOn(0x20, 0x10, UprON, Udd_Ext, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1368,7 +1368,7 @@ namespace HexTest
             }
             else
             {
-                if (!powerOn(0x20, 0x10, 128, 0x00, 0))
+                if (!powerOn(0x20, 0x10, UprON, 0x00, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1382,7 +1382,7 @@ namespace HexTest
             {
                 if (OnlyIntRef)
                 {
-                    if (!powerOn(0x20, 0x10, 128, 0x00, 0x01))
+                    if (!powerOn(0x20, 0x10, UprON, 0x00, Udd_ExtH))
                     {
                         if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                         _isRunningFlag = false;
@@ -1490,7 +1490,7 @@ namespace HexTest
 
                 if (OnlyIntRef)
                 {
-                    if (!powerOn(0x20, 0x10, 128, 0x02, 0x01))
+                    if (!powerOn(0x20, 0x10, UprON, Udd_Ext, Udd_ExtH))
                     {
                         if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                         _isRunningFlag = false;
@@ -1548,7 +1548,7 @@ namespace HexTest
 
                         for (int j = 0; j < READ_FRAME_SIZE; j++)
                         {
-                            readarea[block * 256 + j] = _rxBuf[256 + j];
+                            readarea[block * READ_FRAME_SIZE + j] = _rxBuf[256 + j];
                         }
 
                         if (WriteICMemEvent != null)
@@ -1620,7 +1620,7 @@ namespace HexTest
 
             } while ((!isNullArray(errorarea, 0x0, errorarea.Length - 1)) && (count_attempts < attempts));
 
-            if (!powerOn(0x20, 0x10, 0, 0x02, 0x01))
+            if (!powerOn(0x20, 0x10, 0, Udd_Ext, Udd_ExtH))
             {
                 if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                 _isRunningFlag = false;
@@ -1712,7 +1712,7 @@ namespace HexTest
 
             if (!OnlyIntRef)
             {
-                if (!powerOn(0x20, 0x10, 128, 0x02, 0))
+                if (!powerOn(0x20, 0x10, UprON, Udd_Ext, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1721,7 +1721,7 @@ namespace HexTest
             }
             else
             {
-                if (!powerOn(0x20, 0x10, 128, 0x00, 0))
+                if (!powerOn(0x20, 0x10, UprON, 0x00, 0))
                 {
                     if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                     _isRunningFlag = false;
@@ -1757,7 +1757,7 @@ namespace HexTest
             {
                 if (OnlyIntRef)
                 {
-                    if (!powerOn(0x20, 0x10, 128, 0x00, 0x01))
+                    if (!powerOn(0x20, 0x10, UprON, 0x00, Udd_ExtH))
                     {
                         if (WriteICMemEvent != null) WriteICMemEvent(new WriteICMemReturnParam(WriteICMemReturnParam.MEM_WRITE_FAIL));
                         _isRunningFlag = false;
@@ -1811,7 +1811,7 @@ namespace HexTest
 
                         for (uint byte_count = 0; byte_count < WRITE_FRAME_SIZE; byte_count++)
                         {
-                            _txBuf[WRITE_FRAME_SIZE + byte_count] = data_to_write[block * 256 + byte_count];
+                            _txBuf[WRITE_FRAME_SIZE + byte_count] = data_to_write[block * WRITE_FRAME_SIZE + byte_count];
                         }
 
                         if (!_sector.WriteSector(_txBuf)) //подозрительное место записи, возможно надо будет записывать только в сектор, содержащий область
@@ -1930,7 +1930,7 @@ namespace HexTest
 
                     for (int j = 0; j < READ_FRAME_SIZE; j++)
                     {
-                        readarea[block * 256 + j] = _rxBuf[256 + j];
+                        readarea[block * READ_FRAME_SIZE + j] = _rxBuf[256 + j];
                     }
 
                     if (WriteICMemEvent != null)
