@@ -157,12 +157,12 @@ namespace HexTest
                         return false;
                     }
 
-                    for (int osmechka = 0; osmechka < MEM_SIZE; osmechka++)
+                    for (int addr = 0; addr < MEM_SIZE; addr++)
                     {
                         // Each chip takes every icnum-th byte starting at its shift, so shift must
                         // be below icnum. Example: icnum=4, shift=2 takes input bytes 2, 6, 10,
                         // and so on.
-                        _itArray[osmechka] = _inArray[osmechka * _icnum + _shift];
+                        _itArray[addr] = _inArray[addr * _icnum + _shift];
                     }
 
                     break;
@@ -241,11 +241,11 @@ namespace HexTest
                 case (0): //============================= little case =========================//
                     ConsoleAPI.WriteLine(">>Device1645RT3: Entering intaddr=0 branch", 0);
 
-                    for (int osmechka = 0; osmechka < MEM_SIZE; osmechka++)
+                    for (int addr = 0; addr < MEM_SIZE; addr++)
                     {
                         // This is the inverse of the mode 0 split in DoInterChange. It writes back
                         // only the bytes at this chip's positions.
-                        _uitArray[osmechka * _icnum + _shift] = _outArray[osmechka];
+                        _uitArray[addr * _icnum + _shift] = _outArray[addr];
                     }
 
                     break;
@@ -575,25 +575,25 @@ namespace HexTest
 
             // The rules are applied in order, and later matches override earlier ones. Example:
             // init and break set together with fail gives write, not no.
-            Permission log = Permission.all;
+            Permission permission = Permission.all;
 
             //условие невалидности//
 
             if (isFail)
-                log = Permission.no;
+                permission = Permission.no;
 
             //условие валидности//
 
             if (is_init && (!isFail) && (!isOk))
-                log = Permission.write;
+                permission = Permission.write;
 
             // An init flag together with a break flag allows write even when the ok flag is also
             // set.
             if (is_init && isBreak)
-                log = Permission.write;
+                permission = Permission.write;
 
 
-            return log;
+            return permission;
 
         }
         
