@@ -27,7 +27,7 @@ namespace Ralrono
             if (!Directory.Exists("files"))
                 Directory.CreateDirectory("files");
 
-            path = Directory.GetCurrentDirectory().ToString() + "\\files\\" + file + ".srv";
+            path = Directory.GetCurrentDirectory() + "\\files\\" + file + ".srv";
             if (File.Exists(path))//если файл уже есть, то берем оттуда список хексов
             {
                 ConsoleAPI.WriteLine(">>RecentFilesProcessor: file " + path + " exists.");
